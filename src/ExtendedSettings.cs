@@ -15,10 +15,10 @@ namespace lollipop;
 
 internal sealed record GraphicsField(
     string Name,
-    string Title,
-    string Description,
+    string Label,
+    string Help,
     string Default,
-    string[] Options);
+    string[] Choices);
 
 internal sealed class GameSettings
 {
