@@ -183,7 +183,7 @@ internal sealed class BuildToolchain {
                 string version = Path.GetFileName(path);
                 return version.StartsWith("14.44.") && File.Exists(Path.Combine(path, "include/vector")) && File.Exists(Path.Combine(path, "lib/x64/msvcrt.lib"));
             })
-            .OrderByDescending(path => path, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(path => Path.GetFileName(path), StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
         string includeDirectory = msvc is null ? Parent(tools.Get(HeadersPackage, cache, false), 1) : Path.Combine(msvc, "include");
         string libraryDirectory = msvc is null ? Parent(tools.Get(LibrariesPackage, cache, false), 1) : Path.Combine(msvc, "lib/x64");

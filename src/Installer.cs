@@ -261,8 +261,18 @@ sealed class Installer
         // Extract to an unused temporary path and publish atomically. A failed
         // or interrupted extraction must never leave a half-populated Game.
         var partial = Path.Combine(destination, "import-" + Guid.NewGuid().ToString("N"));
-        tools.Run(disc, destination, ["-x", "-s", "-d", partial, source], true);
-        ValidateGame(partial);
+        try
+        {
+            tools.Run(disc, destination, ["-x", "-s", "-d", partial, source], true);
+            ValidateGame(partial);
+        }
+        catch
+        {
+            // A rejected or partial extraction is removed so a retry leaves no copy behind.
+            if (Directory.Exists(partial))
+                Directory.Delete(partial, true);
+            throw;
+        }
         // Game does not exist at this point, so the validated folder appears under its final name
         // in a single move.
         Directory.Move(partial, Game);

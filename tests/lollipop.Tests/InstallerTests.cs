@@ -67,7 +67,7 @@ public class InstallerTests {
         Assert.Contains("31BE13D9", error.Message);
         Assert.Equal(["Preparing game tools", "Reading your disc"], reports.All.Where(report => report.Step > 0).Select(report => report.Activity));
         Assert.Single(Directory.GetFiles(Path.Combine(destination, "out/tools/sdk"), "rexglue.exe", SearchOption.AllDirectories));
-        Assert.Contains(Directory.GetDirectories(destination, "import-*"), partial => File.Exists(Path.Combine(partial, "default.xex")));
+        Assert.Empty(Directory.GetDirectories(destination, "import-*"));
         Assert.False(Directory.Exists(Path.Combine(destination, "game")));
         Assert.True(File.Exists(Path.Combine(destination, "out/launcher/setup.pending")));
         Assert.False(Installer.Ready(destination));
