@@ -269,8 +269,7 @@ sealed class Installer
         catch
         {
             // A rejected or partial extraction is removed so a retry leaves no copy behind.
-            if (Directory.Exists(partial))
-                Directory.Delete(partial, true);
+            Tools.DeleteStage(partial, destination);
             throw;
         }
         // Game does not exist at this point, so the validated folder appears under its final name
