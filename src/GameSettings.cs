@@ -124,18 +124,18 @@ internal sealed class GameSettings
             "window_height" => Integer(value, 480, 8192),
             "resolution_scale" => Integer(value, 1, 8),
             "anisotropic_override" => Integer(value, -1, 5),
-            "lollipop_fps" => (string[])["30", "60", "90", "120"] is var options && options.Contains(value),
-            "swap_post_effect" => (string[])["none", "fxaa", "fxaa_extreme"] is var effects && effects.Contains(value),
+            "lollipop_fps" => new[] { "30", "60", "90", "120" }.Contains(value),
+            "swap_post_effect" => new[] { "none", "fxaa", "fxaa_extreme" }.Contains(value),
             "mnk_sensitivity" or "left_stick_deadzone_percentage" or "right_stick_deadzone_percentage"
                 => Regex.IsMatch(value, "\\A-?(?:\\d+(?:\\.\\d*)?|\\.\\d+)(?:[eE][+-]?\\d+)?\\z")
                 && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number)
                 && !double.IsNaN(number) && !double.IsInfinity(number)
                 && (name == "mnk_sensitivity" ? number >= 0.01 && number <= 50 : number >= 0 && number <= 1),
             "lollipop_music_volume" or "lollipop_sfx_volume" => Integer(value, 0, 10),
-            _ => (string[])["fullscreen", "vsync", "present_letterbox", "present_dither",
+            _ => new[] { "fullscreen", "vsync", "present_letterbox", "present_dither",
                       "mnk_mouse", "vibration", "lollipop_subtitles", "audio_mute",
-                      "lollipop_camera_invert_y", "lollipop_camera_invert_x", "lollipop_manual_aim"]
-                  is var toggles && toggles.Contains(name)
+                      "lollipop_camera_invert_y", "lollipop_camera_invert_x", "lollipop_manual_aim" }
+                  .Contains(name)
                   && (value == "true" || value == "false"),
         };
         if (!valid)
