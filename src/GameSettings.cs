@@ -192,7 +192,7 @@ internal sealed class GameSettings
         // `IOException` while another holder has the file open.
         string launcherDir = Path.Combine(destination, "out/launcher");
         Directory.CreateDirectory(launcherDir);
-        using FileStream application = File.Open(Path.Combine(launcherDir, "launcher.lock"),
+        using FileStream exclusive = File.Open(Path.Combine(launcherDir, "launcher.lock"),
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         try { GameUpdate.CheckClosed(destination, launcher); }
         catch (IOException exception)
